@@ -1,0 +1,6 @@
+namespace GarsaNex.Util;
+
+public enum ExceptionInfoType
+{
+    System
+}
