@@ -107,15 +107,15 @@ public class OssClient
         var listing = new ObjectListing();
         var folder = ObjectPath(request.BucketName, "");
         var keys = Directory.GetFiles(folder).Select(x => Uri.UnescapeDataString(Path.GetFileName(x)))
-            .Where(x => x.StartsWith(request.Prefix ?? "", StringComparison.Ordinal)
-                        && string.CompareOrdinal(x, request.Marker ?? "") > 0)
+            .Where(x => x.StartsWith(request.Prefix, StringComparison.Ordinal)
+                        && string.CompareOrdinal(x, request.Marker) > 0)
             .OrderBy(x => x, StringComparer.Ordinal);
         var count = 0;
         string last = null;
         foreach (var key in keys)
         {
             // Keys under one common prefix are contiguous and together count as one entry.
-            var prefix = CommonPrefix(key, request.Prefix ?? "", request.Delimiter ?? "");
+            var prefix = CommonPrefix(key, request.Prefix, request.Delimiter);
             if (prefix == null || prefix != listing.CommonPrefixes.LastOrDefault())
             {
                 if (count == request.MaxKeys)
