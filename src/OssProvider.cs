@@ -29,8 +29,8 @@ public static class OssProvider
 
     public static string GetPictureVisitUrl(string url, string ossStyle)
     {
-        // An empty url stays empty, so a failed save never turns into a bare style query.
-        if (url == "")
+        // An empty or null url gives "", so a failed save never turns into a bare style query.
+        if (string.IsNullOrEmpty(url))
             return "";
         return url + "?x-oss-process=style/" + ossStyle;
     }
