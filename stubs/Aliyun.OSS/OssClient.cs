@@ -15,21 +15,15 @@ public class OssClient
     private readonly string accessKeyId;
     private readonly string accessKeySecret;
 
+    // The endpoint, configuration and region mean nothing to the local store, so they are not kept.
     public OssClient(Uri endpoint, string accessKeyId, string accessKeySecret, ClientConfiguration configuration)
     {
-        Endpoint = endpoint;
         this.accessKeyId = accessKeyId;
         this.accessKeySecret = accessKeySecret;
-        Configuration = configuration;
     }
-
-    public Uri Endpoint { get; }
-    public ClientConfiguration Configuration { get; }
-    public string Region { get; private set; }
 
     public void SetRegion(string region)
     {
-        Region = region;
     }
 
     public void PutObject(string bucketName, string key, Stream content, ObjectMetadata metadata = null)
