@@ -38,7 +38,7 @@ public class OssBucket
     /// Returns the shared client only when both arguments equal the defaults, otherwise a new
     /// client with its own configuration.
     /// </summary>
-    public OssClient GetOssClient(int timeoutSeconds = 10, int maxErrorRetry = 3) => GetClient(timeoutSeconds, maxErrorRetry);
+    public OssClient GetOssClient(int timeoutSeconds = DEFAULT_TIMEOUT_SECONDS, int maxErrorRetry = DEFAULT_MAX_ERROR_RETRY) => GetClient(timeoutSeconds, maxErrorRetry);
 
     public string GetPathUrl(string path)
     {
@@ -53,7 +53,7 @@ public class OssBucket
     /// <param name="path"></param>
     /// <param name="stream"></param>
     /// <returns></returns>
-    public string PutObject(string path, Stream stream, int timeoutSeconds = 10, int maxErrorRetry = 3, string contentType = "")
+    public string PutObject(string path, Stream stream, int timeoutSeconds = DEFAULT_TIMEOUT_SECONDS, int maxErrorRetry = DEFAULT_MAX_ERROR_RETRY, string contentType = "")
     {
         // A seekable stream is reset to the start, so a stream the caller has already read is
         // uploaded in full rather than from its current position.
@@ -74,7 +74,7 @@ public class OssBucket
     /// <param name="path"></param>
     /// <param name="stream"></param>
     /// <returns></returns>
-    public string PutBigObject(string path, Stream stream, int timeoutSeconds = 10, int maxErrorRetry = 3, string contentType = "")
+    public string PutBigObject(string path, Stream stream, int timeoutSeconds = DEFAULT_TIMEOUT_SECONDS, int maxErrorRetry = DEFAULT_MAX_ERROR_RETRY, string contentType = "")
     {
         // The stream must be seekable from here on, because every part seeks to its own offset.
         // Rewind guarantees that by copying a non-seekable stream into memory.
