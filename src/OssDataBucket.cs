@@ -37,9 +37,9 @@ public class OssDataBucket
             // handling.
             return ext switch
             {
-                "txt" => Bucket.PutObject(path, GetStream.FromString(content), contentType: "text/plain; charset=utf-8"),
-                "html" => Bucket.PutObject(path, GetStream.FromString(content), contentType: "text/html; charset=utf-8"),
-                "json" => Bucket.PutObject(path, GetStream.FromString(content), contentType: "application/json; charset=utf-8"),
+                TXT => Bucket.PutObject(path, GetStream.FromString(content), contentType: "text/plain; charset=utf-8"),
+                HTML => Bucket.PutObject(path, GetStream.FromString(content), contentType: "text/html; charset=utf-8"),
+                JSON => Bucket.PutObject(path, GetStream.FromString(content), contentType: "application/json; charset=utf-8"),
                 _ => Bucket.PutObject(path, GetStream.FromString(content), contentType: "")
             };
         }
